@@ -42,6 +42,14 @@ namespace MLNSetup.Tests
                 return k == null ? null : k.GetValue("InstallLocation") as string;
         }
 
+        // Never run the uninstall in-process: SelfDelete would delete the test runner's executable.
+        private static int Uninstall(string dir, string args)
+        {
+            string d = AppDomain.CurrentDomain.BaseDirectory;
+            while (!System.IO.Directory.Exists(System.IO.Path.Combine(d, "stubs"))) d = System.IO.Path.GetDirectoryName(d);
+            return Run(System.IO.Path.Combine(dir, Core.UninstallExeName), args, System.IO.Path.Combine(d, "stubs"));
+        }
+
         private static string[] PayloadFiles() { return Core.LoadPayload().Select(e => e.Rel).ToArray(); }
 
         [Fact]
@@ -114,6 +122,30 @@ namespace MLNSetup.Tests
             Assert.Equal("x.log", o.LogPath);
             var u = Options.Parse(new[] { "/U", "/S" });
             Assert.True(u.Uninstall && u.Silent && !u.RunAfter);
+        }
+
+        [Fact]
+        public void Silent_uninstall_finds_the_folder_by_key_and_keeps_user_files()
+        {
+            string dir = P("app");
+            Assert.Equal(0, SilentInstall(dir));
+            System.IO.Directory.CreateDirectory(P("app", "methods"));
+            System.IO.File.WriteAllText(P("app", "methods", "m1.txt"), "mine");
+            Assert.Equal(0, Uninstall(dir, "/S /uninstall"));
+            foreach (var rel in PayloadFiles().Concat(new[] { Core.ManifestName })) Assert.False(System.IO.File.Exists(System.IO.Path.Combine(dir, rel)), rel);
+            Assert.True(System.IO.File.Exists(P("app", "methods", "m1.txt")));
+            Assert.Null(KeyLocation());
+        }
+
+        [Fact]
+        public void Silent_uninstall_then_deletes_itself_and_the_empty_folder()
+        {
+            string dir = P("app");
+            Assert.Equal(0, SilentInstall(dir));
+            Assert.Equal(0, Uninstall(dir, "/S /uninstall \"/D=" + dir + "\""));
+            var deadline = DateTime.Now.AddSeconds(10);
+            while (System.IO.Directory.Exists(dir) && DateTime.Now < deadline) System.Threading.Thread.Sleep(100);
+            Assert.False(System.IO.Directory.Exists(dir));
         }
     }
 }
