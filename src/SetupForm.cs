@@ -117,7 +117,7 @@ namespace MLNSetup
 
         public void Init(long total, int count)
         {
-            BeginInvoke((Action)(() => { _total = total; _bar.Value = 0; _status.Text = "共 " + count + " 个文件"; }));
+            BeginInvoke((Action)(() => { _total = total; _status.Text = "共 " + count + " 个文件"; }));
         }
 
         public void Step(long done, string rel)
