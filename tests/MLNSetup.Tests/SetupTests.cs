@@ -20,12 +20,13 @@ namespace MLNSetup.Tests
 
         private string P(params string[] parts) { return System.IO.Path.Combine(new[] { _root }.Concat(parts).ToArray()); }
 
-        private static int Run(string exe, string args, string pathPrefix = null)
+        private static int Run(string exe, string args, string pathPrefix = null, Action whileRunning = null)
         {
             var psi = new System.Diagnostics.ProcessStartInfo(exe, args) { UseShellExecute = false };
             if (pathPrefix != null) psi.EnvironmentVariables["PATH"] = pathPrefix + System.IO.Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
             using (var p = System.Diagnostics.Process.Start(psi))
             {
+                if (whileRunning != null) whileRunning();
                 Assert.True(p.WaitForExit(60000), exe + " " + args + " did not exit");
                 return p.ExitCode;
             }
@@ -43,11 +44,24 @@ namespace MLNSetup.Tests
         }
 
         // Never run the uninstall in-process: SelfDelete would delete the test runner's executable.
-        private static int Uninstall(string dir, string args)
+        private static int Uninstall(string dir, string args, Action whileRunning = null)
         {
             string d = AppDomain.CurrentDomain.BaseDirectory;
             while (!System.IO.Directory.Exists(System.IO.Path.Combine(d, "stubs"))) d = System.IO.Path.GetDirectoryName(d);
-            return Run(System.IO.Path.Combine(dir, Core.UninstallExeName), args, System.IO.Path.Combine(d, "stubs"));
+            return Run(System.IO.Path.Combine(dir, Core.UninstallExeName), args, System.IO.Path.Combine(d, "stubs"), whileRunning);
+        }
+
+        // Clicks the button of a message box, waiting for it to appear (xdotool on the X display).
+        private static void Click(string button)
+        {
+            Assert.Equal(0, Run("xdotool", "search --sync --name \"^" + button + "$\" mousemove --window %1 10 10 click 1"));
+        }
+
+        private static void WaitGone(string dir)
+        {
+            var deadline = DateTime.Now.AddSeconds(10);
+            while (System.IO.Directory.Exists(dir) && DateTime.Now < deadline) System.Threading.Thread.Sleep(100);
+            Assert.False(System.IO.Directory.Exists(dir));
         }
 
         private static string[] PayloadFiles() { return Core.LoadPayload().Select(e => e.Rel).ToArray(); }
@@ -143,9 +157,17 @@ namespace MLNSetup.Tests
             string dir = P("app");
             Assert.Equal(0, SilentInstall(dir));
             Assert.Equal(0, Uninstall(dir, "/S /uninstall \"/D=" + dir + "\""));
-            var deadline = DateTime.Now.AddSeconds(10);
-            while (System.IO.Directory.Exists(dir) && DateTime.Now < deadline) System.Threading.Thread.Sleep(100);
-            Assert.False(System.IO.Directory.Exists(dir));
+            WaitGone(dir);
+        }
+
+        [Fact]
+        public void Uninstall_with_confirmation_deletes_itself_after_the_result_box_is_closed()
+        {
+            string dir = P("app");
+            Assert.Equal(0, SilentInstall(dir));
+            // The result box stays open longer than the self-delete script's one-second wait.
+            Assert.Equal(0, Uninstall(dir, "/uninstall", () => { Click("Yes"); System.Threading.Thread.Sleep(3000); Click("OK"); }));
+            WaitGone(dir);
         }
     }
 }
